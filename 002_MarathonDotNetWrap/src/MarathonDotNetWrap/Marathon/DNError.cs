@@ -226,6 +226,39 @@ namespace NationalInstruments.LabVIEW
             info.AddValue("m_innerException", m_innerException, typeof(ExceptionCarrier));
         }
 
+        // The DNError that an exception is or carries, else one that wraps it.
+        public static DNError DNErrorFromException(Exception ex)
+        {
+            for (Exception e = ex; e != null; e = e.InnerException)
+            {
+                if (e is DNError)
+                    return (DNError)e;
+            }
+            if (ex is System.Reflection.TargetInvocationException && ex.InnerException != null)
+                ex = ex.InnerException;
+            return new DNError(ex);
+        }
+
+        // Writes the error's text into the caller's LStr handle and returns the error's code.
+        public static unsafe int ExtractErrorMsg(DNError err, LStr*** errStrOut)
+        {
+            if (errStrOut != null)
+            {
+                string message = err.Message;
+                if (err.HasInnerException)
+                    message = (message.Length > 0 ? message + "\n" : "") + err.InnerException.DetailedMessage;
+                byte[] bytes = Encoding.UTF8.GetBytes(message);
+                uint size = (uint)(sizeof(int) + bytes.Length);
+                if (*errStrOut == null)
+                    *errStrOut = (LStr**)Module1.DSNewHandle(size);
+                else
+                    Module1.DSSetHandleSize(*errStrOut, size);
+                (**errStrOut)->cnt = bytes.Length;
+                System.Runtime.InteropServices.Marshal.Copy(bytes, 0, (IntPtr)(**errStrOut)->str, bytes.Length);
+            }
+            return err.ErrorCode;
+        }
+
         public override string ToString()
         {
             string message = Message;

@@ -26,6 +26,71 @@ namespace NationalInstruments.LabVIEW
 			m_runtime = null;
 		}
 
+		// Sets the server going: LabVIEW's table of function pointers gets one
+		// pointer per entry point, in the order the m_d... fields are declared.
+		public unsafe void Initialize(Int64 appDomain, IntPtr functionTable)
+		{
+			m_appDomain = appDomain;
+			m_runtime = new DNRuntime(appDomain);
+			m_objLock = new Object();
+			m_AssemblyHandles = new Hashtable();
+			m_Types = new Hashtable();
+			m_instance = this;
+			AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CompInfoAssemblyResolver.Resolver);
+			AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(UnhandledAppDomainException);
+			RegisterForDotNetRemoting();
+
+			Delegate[] delegates = {
+				m_dGetCLRVersion = DNGetCLRVersion,
+				m_dFreeCLRVersion = DNFreeCLRVersion,
+				m_dListAssembliesInGAC = DNListAssembliesInGAC,
+				m_dListAllLoadedAssemblies = DNListAllLoadedAssemblies,
+				m_dGetReferencedAssemblies = DNGetReferencedAssemblies,
+				m_dFreeAssemblyList = DNFreeAssemblyList,
+				m_dFreeAssemblyInfoForDisplayList = DNFreeAssemblyInfoForDisplayList,
+				m_dDiscoverAssembly = DNDiscoverAssembly,
+				m_dFreeAssembly = DNFreeAssembly,
+				m_dLookupAssemblyName = DNLookupAssemblyName,
+				m_dListClassesInAssembly = DNListClassesInAssembly,
+				m_dFreeNamespaceArray = DNFreeNamespaceArray,
+				m_dGetClassInfo = DNGetClassInfo,
+				m_dFreeLVClassInfo = DNFreeLVClassInfo,
+				m_dListMethodsInClass = DNListMethodsInClass,
+				m_dFreeLVMethList = DNFreeLVMethList,
+				m_dListPropsInClass = DNListPropsInClass,
+				m_dFreeLVPropList = DNFreeLVPropList,
+				m_dListEventsInClass = DNListEventsInClass,
+				m_dFreeLVEventList = DNFreeLVEventList,
+				m_dClassInheritsFrom = DNClassInheritsFrom,
+				m_dGetIconForType = DNGetIconForType,
+				m_dGetRuntimeLicenseKey = DNGetRuntimeLicenseKey,
+				m_dSetRuntimeLicenseKey = DNSetRuntimeLicenseKey,
+				m_dCreateInstanceInDomain = DNCreateInstanceInDomain,
+				m_dCreateInstanceInDomainNew = DNCreateInstanceInDomainNew,
+				m_dInvokeMethod = DNInvokeMethod,
+				m_dPropNodeSetGet = DNPropNodeSetGet,
+				m_dRegisterEvent = DNRegisterEvent,
+				m_dGetTypeInfoForObject = DNGetTypeInfoForObject,
+				m_dFreeLVTypeInfo = DNFreeLVTypeInfo,
+				m_dGetIUnknownForObject = DNGetIUnknownForObject,
+				m_dGetObjectForIUnknown = DNGetObjectForIUnknown,
+				m_dConvertToDNType = DNConvertToDNType,
+				m_dConvertToLVType = DNConvertToLVType,
+				m_dIsDownCastOK = DNIsDownCastOK,
+				m_dCloseInstance = DNCloseInstance,
+				m_dCreateLicenseContext = DNCreateLicenseContext,
+				m_dDestroyLicenseContext = DNDestroyLicenseContext,
+				m_dGetSavedLicenseKey = DNGetSavedLicenseKey,
+				m_dSetSavedLicenseKey = DNSetSavedLicenseKey,
+				m_dSetAssemblyResolvePaths = DNSetAssemblyResolvePaths
+			};
+			IntPtr* table = (IntPtr*)functionTable;
+			for (int i = 0; i < delegates.Length; i++)
+			{
+				table[i] = GetFunctionPointerForDelegate(delegates[i]);
+			}
+		}
+
 		private unsafe delegate Int32 dListAssembliesInGAC(LVAssemblyList** ppAssemblyList);
 		
 		private unsafe delegate Int32 dListAllLoadedAssemblies(LVAssemblyInfoForDisplayList** ppAssemList);
@@ -373,6 +438,24 @@ namespace NationalInstruments.LabVIEW
 			}
 		}
 
+		public unsafe Assembly GetAssembly(LVAssembly* assembly)
+		{
+			if (assembly == null)
+			{
+				throw new DNError(DNConstants.kDNErrInvalidParam);
+			}
+			return GetAssembly(new String(assembly->asmName), new String(assembly->asmPath));
+		}
+
+		public unsafe Assembly GetAssembly(LVAssemblyInfo* assemblyInfo)
+		{
+			if (assemblyInfo == null)
+			{
+				throw new DNError(DNConstants.kDNErrInvalidParam);
+			}
+			return GetAssembly(&assemblyInfo->assembly);
+		}
+
 		public Type GetType(String typeName, String assemblyName, String assemblyPath)
 		{
 			if ((assemblyName != null) && (typeName != null) && (assemblyPath != null))
@@ -628,6 +711,36 @@ namespace NationalInstruments.LabVIEW
 				return returnVal;
 			}
 			return DNConstants.kNI_NOERROR;
+		}
+
+		private unsafe Int32 DNDiscoverAssembly(LVAssembly* lvAssemblyIn, LVAssembly* lvAssemblyOut, Int32* pIsDifferentAssembly)
+		{
+			if(lvAssemblyIn == null || lvAssemblyOut == null || pIsDifferentAssembly == null)
+			{
+				return DNConstants.kDNErrInvalidParam;
+			}
+
+			Int32 returnVal = DNConstants.kNI_NOERROR;
+			try
+			{
+				Assembly assembly = GetAssembly(lvAssemblyIn);
+				lvAssemblyOut->asmName = DNObjUtils.ToUnicodeString(assembly.FullName);
+				lvAssemblyOut->asmPath = DNObjUtils.ToUnicodeString(DNObjUtils.GetAssemblyPath(assembly));
+				*pIsDifferentAssembly = DNObjUtils.AssemblyEqualsIgnoreVersion(assembly, new String(lvAssemblyIn->asmName)) ? 0 : 1;
+			}
+			catch(Exception ex)
+			{
+				DNError dnErr = DNError.DNErrorFromException(ex);
+				if(dnErr != null)
+				{
+					returnVal = dnErr.ErrorCode;
+				}
+				else
+				{
+					returnVal = DNConstants.kDNErrInternal;
+				}
+			}
+			return returnVal;
 		}
 
 		private unsafe Int32 DNFreeAssembly(LVAssembly* pAssembly)
@@ -1187,6 +1300,26 @@ namespace NationalInstruments.LabVIEW
 			return returnVal;
 		}
 
+		private unsafe Int32 DNCreateInstanceInDomain(Int32 isDesigntime, LVAssembly* lvAssembly, char* typeName, Int32 numParams, Int32* paramFlagArray, long* paramDataArray, long* pInstance, long licenseContext, LStr*** errStrOut)
+		{
+			throw new NotImplementedException("issue 6");
+		}
+
+		private unsafe Int32 DNCreateInstanceInDomainNew(Int32 isDesigntime, Int32 numParams, Int32* paramFlagArray, long* classInstance, long licenseContext, byte** LVData, char** wcharArr, IlvTypeDescriptor** tdrArr, LStr*** errStrOut)
+		{
+			throw new NotImplementedException("issue 6");
+		}
+
+		private unsafe Int32 DNInvokeMethod(Int32 invokeType, long objectId, char* methodName, Int32 numParams, Int32* paramFlagArray, byte** LVData, Int32 nProps, char** propArr, Int32* isField, char** wcharArr, IlvTypeDescriptor** tdrArr, LStr*** errStrOut)
+		{
+			throw new NotImplementedException("issue 6");
+		}
+
+		private unsafe Int32 DNPropNodeSetGet(long objectId, Int32 invokeType, byte** LVData, Int32* isRead, Int32* isFieldArr, Int32 numProplists, Int32* listCount, char** wcharArr, IlvTypeDescriptor** tdrArr, LStr*** errStrOut)
+		{
+			throw new NotImplementedException("issue 6");
+		}
+
 		private unsafe Int32 DNRegisterEvent(Int32 bReg, LVAssembly* lvAssembly, char* typeName, long objectId, UInt32 eType, UInt32 eFlags, char* szEventName, void *vepp, UInt32 cookie, void* userParam, LStr*** errStrOut)
 		{
 
@@ -1395,6 +1528,11 @@ namespace NationalInstruments.LabVIEW
 			}
 		}
 
+		private unsafe Int32 DNConvertToLVType(long* pDNDataObject, void* pLvData, IlvTypeDescriptor* td, Int32 bFreeData, LStr*** errStrOut)
+		{
+			throw new NotImplementedException("issue 5");
+		}
+
 		private unsafe Int32 DNIsDownCastOK(long objectId, LVAssembly* lvAssembly, char* typeName, Int32* isOK, LStr*** errStrOut)
 		{
 			Int32 returnVal;
@@ -1585,6 +1723,36 @@ namespace NationalInstruments.LabVIEW
 			return returnVal;
 		}
 
+		private unsafe Int32 DNSetAssemblyResolvePaths(LVAssembly** lvAssemblyArray, ulong size)
+		{
+			if(lvAssemblyArray == null)
+			{
+				return DNConstants.kDNErrInvalidParam;
+			}
+
+			Int32 returnVal = DNConstants.kNI_NOERROR;
+			try
+			{
+				for (ulong i = 0; i < size; i++)
+				{
+					CompInfoAssemblyResolver.RegisterAssemblyPath(new String(lvAssemblyArray[i]->asmName), new String(lvAssemblyArray[i]->asmPath));
+				}
+			}
+			catch(Exception ex)
+			{
+				DNError dnErr = DNError.DNErrorFromException(ex);
+				if(dnErr != null)
+				{
+					returnVal = dnErr.ErrorCode;
+				}
+				else
+				{
+					returnVal = DNConstants.kDNErrInternal;
+				}
+			}
+			return returnVal;
+		}
+
 		private void RegisterForDotNetRemoting()
 		{
 			BinaryClientFormatterSinkProvider clientProvider = new BinaryClientFormatterSinkProvider();
@@ -1613,7 +1781,7 @@ namespace NationalInstruments.LabVIEW
 			Exception e =  (Exception) eventArgs.ExceptionObject;
 			if (e != null)
 			{
-				IntPtr ptr = DNObjUtils.ToAnsiString(e.StackTrace);
+				IntPtr ptr = (IntPtr)DNObjUtils.ToAnsiString(e.StackTrace);
 				Module1.LogUnhandledDotNetExceptionException((char*) ptr.ToPointer());
 			}						
 		}
