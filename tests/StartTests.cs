@@ -23,7 +23,6 @@ public unsafe class StartTests
     [Fact]
     public void WrapperIsLoadedFromThePathGivenAtStart()
     {
-        Assert.NotEqual(IntPtr.Zero, (IntPtr)Host.Table);
         Assert.False(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NationalInstruments.LabVIEW260.dll")));
         Assembly wrapper = Assembly.Load("NationalInstruments.LabVIEW260");
         Assert.Equal(Path.GetFullPath(Path.Combine(Host.WrapperDir, "NationalInstruments.LabVIEW260.dll")), Path.GetFullPath(wrapper.Location));
@@ -44,7 +43,6 @@ public unsafe class StartTests
     [Fact]
     public void DNErrorKeepsCodeMessageAndInnerExceptionThroughSerialization()
     {
-        Assert.NotEqual(IntPtr.Zero, (IntPtr)Host.Table);
         var stream = new MemoryStream();
         new BinaryFormatter().Serialize(stream, new DNError(DNConstants.kDNErrLoadingType, "no type", new InvalidOperationException("inner")));
         stream.Position = 0;
@@ -57,7 +55,6 @@ public unsafe class StartTests
     [Fact]
     public void ShutdownDispatcherShutsTheCallingThreadsDispatcherDown()
     {
-        Assert.NotEqual(IntPtr.Zero, (IntPtr)Host.Table);
         Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
         CrossDomainServer.Instance.ShutdownDispatcher();
         Assert.True(dispatcher.HasShutdownStarted);

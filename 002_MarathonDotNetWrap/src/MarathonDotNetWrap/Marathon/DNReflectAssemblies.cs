@@ -36,7 +36,8 @@ namespace NationalInstruments.LabVIEW
             for (int i = 0; i < names.Length; i++)
             {
                 list->assemblies[i].asmName = DNObjUtils.ToUnicodeString(names[i]);
-                list->assemblies[i].asmPath = DNObjUtils.ToUnicodeString(paths[i]);
+                if (paths[i] != null)
+                    list->assemblies[i].asmPath = DNObjUtils.ToUnicodeString(paths[i]);
             }
             return list;
         }
@@ -57,8 +58,9 @@ namespace NationalInstruments.LabVIEW
                 info->version = DNObjUtils.ToUnicodeString(version);
                 info->culture = DNObjUtils.ToUnicodeString(culture);
                 info->publicKeyToken = DNObjUtils.ToUnicodeString(keyToken);
-                if (!assemblies[i].IsDynamic)
-                    info->path = DNObjUtils.ToUnicodeString(DNObjUtils.GetAssemblyPath(assemblies[i]));
+                String path = assemblies[i].IsDynamic ? null : DNObjUtils.GetAssemblyPath(assemblies[i]);
+                if (path != null)
+                    info->path = DNObjUtils.ToUnicodeString(path);
             }
             return list;
         }

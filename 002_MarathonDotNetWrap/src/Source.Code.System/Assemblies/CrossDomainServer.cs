@@ -725,7 +725,8 @@ namespace NationalInstruments.LabVIEW
 			{
 				Assembly assembly = GetAssembly(lvAssemblyIn);
 				lvAssemblyOut->asmName = DNObjUtils.ToUnicodeString(assembly.FullName);
-				lvAssemblyOut->asmPath = DNObjUtils.ToUnicodeString(DNObjUtils.GetAssemblyPath(assembly));
+				String path = DNObjUtils.GetAssemblyPath(assembly);
+				lvAssemblyOut->asmPath = (path == null) ? null : DNObjUtils.ToUnicodeString(path);
 				*pIsDifferentAssembly = DNObjUtils.AssemblyEqualsIgnoreVersion(assembly, new String(lvAssemblyIn->asmName)) ? 0 : 1;
 			}
 			catch(Exception ex)
