@@ -28,5 +28,7 @@ static unsafe class Host
 
     public static LVAssembly Asm(string name, string path) => new LVAssembly { asmName = Str(name), asmPath = Str(path) };
 
+    public static LVAssembly Asm(Type type) => Asm(type.Assembly.FullName, type.Assembly.Location);
+
     public static string Text(LStr** handle) => handle == null ? null : Marshal.PtrToStringAnsi((IntPtr)(*handle)->str, (*handle)->cnt);
 }

@@ -62,6 +62,69 @@ unsafe class LabVIEW
             ((delegate* unmanaged[Stdcall]<LVAssembly*, int>)table[8])(&found);
         }
 
+        LVAssemblyInfo wrapper = new LVAssemblyInfo();
+        fixed (char* name = "NationalInstruments.LabVIEW260", path = wrapperPath)
+        {
+            wrapper.assembly = new LVAssembly { asmName = name, asmPath = path };
+            ((delegate* unmanaged[Stdcall]<LVAssemblyInfo*, int, int>)table[10])(&wrapper, 1);
+        }
+        Console.WriteLine("ListClassesInAssembly of the wrapper, the classes that can be created:");
+        for (int i = 0; i < wrapper.numNamespaces; i++)
+            for (int j = 0; j < wrapper.namespaces[i].numClasses; j++)
+                Console.WriteLine("  {0}.{1}", new string(wrapper.namespaces[i].name), new string(wrapper.namespaces[i].classes[j]));
+        ((delegate* unmanaged[Stdcall]<LVNamespaceInfo**, int, int>)table[11])(&wrapper.namespaces, wrapper.numNamespaces);
+
+        fixed (char* name = "mscorlib", path = "", builder = "System.Text.StringBuilder", domain = "System.AppDomain", obj = "System.Object")
+        {
+            LVAssembly mscorlib = new LVAssembly { asmName = name, asmPath = path };
+            LVClassInfo classInfo;
+            ((delegate* unmanaged[Stdcall]<LVAssembly*, char*, LVClassInfo*, int>)table[12])(&mscorlib, builder, &classInfo);
+            Console.Write("GetClassInfo: {0} in {1}, based on", new string(classInfo.type.typeName), new string(classInfo.type.assembly.asmName));
+            for (int i = 0; i < classInfo.numBaseTypes; i++)
+                Console.Write(" " + new string(classInfo.baseTypes[i].typeName));
+            Console.WriteLine();
+            ((delegate* unmanaged[Stdcall]<LVClassInfo*, int>)table[13])(&classInfo);
+
+            LVMethList* methods;
+            ((delegate* unmanaged[Stdcall]<LVAssembly*, char*, LVMethList**, int, int>)table[14])(&mscorlib, builder, &methods, 0);
+            Console.WriteLine("ListMethodsInClass, the constructors of StringBuilder:");
+            for (int i = 0; i < methods->numMethods; i++)
+            {
+                Console.Write("  " + new string(methods->methods[i].name) + "(");
+                for (int j = 0; j < methods->methods[i].numParams; j++)
+                    Console.Write((j > 0 ? ", " : "") + new string(methods->methods[i].paramTypes[j]));
+                Console.WriteLine(")");
+            }
+            ((delegate* unmanaged[Stdcall]<LVMethList*, int>)table[15])(methods);
+
+            LVPropList* props;
+            ((delegate* unmanaged[Stdcall]<LVAssembly*, char*, LVPropList**, int>)table[16])(&mscorlib, builder, &props);
+            Console.WriteLine("ListPropsInClass of StringBuilder:");
+            for (int i = 0; i < props->numProps; i++)
+                Console.WriteLine("  {0} {1} read {2} write {3}", new string(props->props[i].propType), new string(props->props[i].name), props->props[i].canRead, props->props[i].canWrite);
+            ((delegate* unmanaged[Stdcall]<LVPropList*, int>)table[17])(props);
+
+            LVEventList* events;
+            ((delegate* unmanaged[Stdcall]<LVAssembly*, char*, LVEventList**, int>)table[18])(&mscorlib, domain, &events);
+            Console.Write("ListEventsInClass of AppDomain:");
+            for (int i = 0; i < events->numEvents; i++)
+                Console.Write(" " + new string(events->events[i].name));
+            Console.WriteLine();
+            ((delegate* unmanaged[Stdcall]<LVEventList*, int>)table[19])(events);
+
+            int inherits;
+            ((delegate* unmanaged[Stdcall]<LVAssembly*, char*, LVAssembly*, char*, int*, int>)table[20])(&mscorlib, builder, &mscorlib, obj, &inherits);
+            Console.WriteLine("ClassInheritsFrom StringBuilder System.Object: " + inherits);
+        }
+
+        fixed (char* name = "System.Windows.Forms, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089", path = "", button = "System.Windows.Forms.Button")
+        {
+            LVAssembly forms = new LVAssembly { asmName = name, asmPath = path };
+            HICON__* icon;
+            int err = ((delegate* unmanaged[Stdcall]<LVAssembly*, char*, HICON__**, LStr***, int>)table[21])(&forms, button, &icon, null);
+            Console.WriteLine("GetIconForType Button: error {0}, icon 0x{1:x}", err, (long)icon);
+        }
+
         CrossDomainServer.Instance.ShutdownDispatcher();
         Console.WriteLine("ShutdownDispatcher: done");
     }

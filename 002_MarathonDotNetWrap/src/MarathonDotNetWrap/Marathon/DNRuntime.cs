@@ -59,14 +59,14 @@ namespace NationalInstruments.LabVIEW
             throw new NotImplementedException("issue 6");
         }
 
-        public void GetTypeInfoForObject(ObjectId objectId, IntPtr pTypeInfo)
+        public unsafe void GetTypeInfoForObject(ObjectId objectId, IntPtr pTypeInfo)
         {
-            throw new NotImplementedException("issue 4");
+            DNObjUtils.ToTypeInfo(objectId.Target.GetType(), (LVTypeInfo*)pTypeInfo);
         }
 
-        public void FreeTypeInfo(IntPtr pTypeInfo)
+        public unsafe void FreeTypeInfo(IntPtr pTypeInfo)
         {
-            throw new NotImplementedException("issue 4");
+            DNObjUtils.FreeTypeInfo((LVTypeInfo*)pTypeInfo);
         }
 
         public void RegisterEvent(Boolean isReg, Type type, ObjectId target, Int32 eType, Int32 eFlags, String eventName, IntPtr vepp, IntPtr cookie, IntPtr userParam)

@@ -111,6 +111,7 @@ namespace NationalInstruments.LabVIEW
     {
         public char* name;
         public char* propType;
+        public Int32 isField;
         public Int32 isStatic;
         public Int32 canRead;
         public Int32 canWrite;

@@ -1,0 +1,35 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+
+// Classes that the tests reach through the function table.
+namespace Shapes
+{
+    public abstract class Shape
+    {
+        public abstract double Area();
+    }
+
+    [ToolboxBitmap(typeof(Square), "Square.bmp")]
+    public class Square : Shape, IComparable
+    {
+        public static int Count;
+        public readonly string Name = "square";
+
+        public Square() { }
+        public Square(double side) { Side = side; }
+
+        public double Side { get; set; }
+        public int Id { get; }
+
+        public event EventHandler Changed;
+        public static event EventHandler Created;
+
+        public override double Area() => Side * Side;
+        public double Area(double scale) => Area() * scale;
+        public static Square Unit() => new Square(1);
+        public int CompareTo(object other) => Side.CompareTo(((Square)other).Side);
+
+        public class Corner { }
+    }
+}
