@@ -29,14 +29,20 @@ namespace NationalInstruments.LabVIEW
             return 0;
         }
 
+        // A path here is an LStr of its text; a count below 0 marks "not a path".
         public static Int32 FIsAPath(PathRef* path)
         {
-            throw new NotImplementedException("issue 5");
+            return (((LStr*)path)->cnt >= 0) ? 1 : 0;
         }
 
+        // The path's text as a C string in a new handle.
         public static byte** PathToCString(PathRef* path)
         {
-            throw new NotImplementedException("issue 5");
+            LStr* text = (LStr*)path;
+            byte** handle = (byte**)DSNewHandle((UInt32)text->cnt + 1);
+            Buffer.MemoryCopy(text->str, *handle, text->cnt, text->cnt);
+            (*handle)[text->cnt] = 0;
+            return handle;
         }
 
         public static void LogUnhandledDotNetExceptionException(char* stackTrace)

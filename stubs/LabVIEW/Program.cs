@@ -125,6 +125,23 @@ unsafe class LabVIEW
             Console.WriteLine("GetIconForType Button: error {0}, icon 0x{1:x}", err, (long)icon);
         }
 
+        // LabVIEW data: a 1-D array of iL in a handle (Int32 dimSize, then the elements).
+        IlvTypeDescriptor element = new IlvTypeDescriptor { typeCode = 0x03 };
+        IlvTypeDescriptor array = new IlvTypeDescriptor { typeCode = 0x40, numDims = 1, elementType = &element };
+        int** numbers = (int**)Marshal.AllocHGlobal(IntPtr.Size);
+        *numbers = (int*)Marshal.AllocHGlobal(4 * sizeof(int));
+        (*numbers)[0] = 3;
+        (*numbers)[1] = 10; (*numbers)[2] = 20; (*numbers)[3] = 30;
+        long id;
+        ((delegate* unmanaged[Stdcall]<void*, IlvTypeDescriptor*, LVAssembly*, char*, long*, LStr***, int>)table[33])(&numbers, &array, null, null, &id, null);
+        LVTypeInfo typeInfo;
+        ((delegate* unmanaged[Stdcall]<long, LVTypeInfo*, LStr***, int>)table[29])(id, &typeInfo, null);
+        Console.WriteLine("ConvertToDNType [10, 20, 30]: a {0} of {1}", new string(typeInfo.typeName), new string(typeInfo.assembly.asmName));
+        ((delegate* unmanaged[Stdcall]<LVTypeInfo*, int>)table[30])(&typeInfo);
+        int** copy = null;
+        ((delegate* unmanaged[Stdcall]<long*, void*, IlvTypeDescriptor*, int, LStr***, int>)table[34])(&id, &copy, &array, 1, null);
+        Console.WriteLine("ConvertToLVType back: {0} elements, {1} {2} {3}", (*copy)[0], (*copy)[1], (*copy)[2], (*copy)[3]);
+
         CrossDomainServer.Instance.ShutdownDispatcher();
         Console.WriteLine("ShutdownDispatcher: done");
     }

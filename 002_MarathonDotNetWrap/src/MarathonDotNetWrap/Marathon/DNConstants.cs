@@ -18,5 +18,6 @@ namespace NationalInstruments.LabVIEW
         public const Int32 kDNErrListingMethods = 1177;
         public const Int32 kDNErrListingProps = 1178;
         public const Int32 kDNErrListingEvents = 1179;
+        public const Int32 kDNErrUnsupportedType = 1180;
     }
 }

@@ -247,14 +247,7 @@ namespace NationalInstruments.LabVIEW
                 string message = err.Message;
                 if (err.HasInnerException)
                     message = (message.Length > 0 ? message + "\n" : "") + err.InnerException.DetailedMessage;
-                byte[] bytes = Encoding.UTF8.GetBytes(message);
-                uint size = (uint)(sizeof(int) + bytes.Length);
-                if (*errStrOut == null)
-                    *errStrOut = (LStr**)Module1.DSNewHandle(size);
-                else
-                    Module1.DSSetHandleSize(*errStrOut, size);
-                (**errStrOut)->cnt = bytes.Length;
-                System.Runtime.InteropServices.Marshal.Copy(bytes, 0, (IntPtr)(**errStrOut)->str, bytes.Length);
+                DNObjUtils.ToLStrHandle(message, errStrOut);
             }
             return err.ErrorCode;
         }

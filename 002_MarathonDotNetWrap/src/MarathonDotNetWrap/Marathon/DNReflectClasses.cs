@@ -212,6 +212,19 @@ namespace NationalInstruments.LabVIEW
             pTypeInfo->assembly.asmPath = (path == null) ? null : ToUnicodeString(path);
         }
 
+        // Writes a string into a LabVIEW string handle, made or resized through Module1.
+        public static unsafe void ToLStrHandle(String value, LStr*** pHandle)
+        {
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(value);
+            uint size = (uint)(sizeof(int) + bytes.Length);
+            if (*pHandle == null)
+                *pHandle = (LStr**)Module1.DSNewHandle(size);
+            else
+                Module1.DSSetHandleSize(*pHandle, size);
+            (**pHandle)->cnt = bytes.Length;
+            System.Runtime.InteropServices.Marshal.Copy(bytes, 0, (IntPtr)(**pHandle)->str, bytes.Length);
+        }
+
         public static unsafe void FreeTypeInfo(LVTypeInfo* pTypeInfo)
         {
             FreeUnicodeString(pTypeInfo->typeName);

@@ -14,19 +14,19 @@ namespace NationalInstruments.LabVIEW
             m_convert = new LVConvert(appDomain);
         }
 
-        public ObjectId ConvertToDNType(IntPtr pLvData, IntPtr td, Type type)
+        public unsafe ObjectId ConvertToDNType(IntPtr pLvData, IntPtr td, Type type)
         {
-            throw new NotImplementedException("issue 5");
+            return m_convert.ConvertToDNType((void*)pLvData, (IlvTypeDescriptor*)td, type);
         }
 
-        public Object ConvertToDNTypeNew(IntPtr pLvData, IntPtr td, Type type)
+        public unsafe Object ConvertToDNTypeNew(IntPtr pLvData, IntPtr td, Type type)
         {
-            throw new NotImplementedException("issue 5");
+            return m_convert.ConvertToDNTypeNew((void*)pLvData, (IlvTypeDescriptor*)td, type);
         }
 
-        public void ConvertToLVTypeNew(Object obj, IntPtr pLvData, IntPtr td)
+        public unsafe void ConvertToLVTypeNew(Object obj, IntPtr pLvData, IntPtr td)
         {
-            throw new NotImplementedException("issue 5");
+            m_convert.ConvertToLVTypeNew(obj, (void*)pLvData, (IlvTypeDescriptor*)td);
         }
 
         public void InvokeProperty(Int32 invokeType, Type type, Object target, String propName, Type propType, Boolean isProperty, ref Object param, IntPtr td)

@@ -1531,7 +1531,33 @@ namespace NationalInstruments.LabVIEW
 
 		private unsafe Int32 DNConvertToLVType(long* pDNDataObject, void* pLvData, IlvTypeDescriptor* td, Int32 bFreeData, LStr*** errStrOut)
 		{
-			throw new NotImplementedException("issue 5");
+			Int32 returnVal;
+			DNError dnErr;
+			returnVal = DNConstants.kNI_NOERROR;
+
+			try
+			{
+				ObjectId objId = new ObjectId(*pDNDataObject);
+				DNConvertToLVType(objId.Target, pLvData, td);
+				if (bFreeData != 0)
+				{
+					objId.Finalize2();
+				}
+			}
+			catch (Exception ex)
+			{
+				dnErr = DNError.DNErrorFromException(ex);
+				if(dnErr != null)
+				{
+					returnVal = DNError.ExtractErrorMsg(dnErr, errStrOut);
+				}
+				else
+				{
+					returnVal = DNConstants.kDNErrInternal;
+				}
+			}
+
+			return returnVal;
 		}
 
 		private unsafe Int32 DNIsDownCastOK(long objectId, LVAssembly* lvAssembly, char* typeName, Int32* isOK, LStr*** errStrOut)
