@@ -29,6 +29,8 @@ namespace Shapes
         public double Area(double scale) => Area() * scale;
         public static Square Unit() => new Square(1);
         public int CompareTo(object other) => Side.CompareTo(((Square)other).Side);
+        public void Swap(ref double side) { double old = Side; Side = side; side = old; }
+        public void Fail() => throw new InvalidOperationException("square failed");
 
         public class Corner { }
     }

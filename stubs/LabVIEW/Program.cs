@@ -17,6 +17,10 @@ unsafe class LabVIEW
         Run(Path.Combine(args[0], "NationalInstruments.LabVIEW260.dll"));
     }
 
+    static char* S(string s) => (char*)Marshal.StringToHGlobalUni(s);
+
+    static string Text(LStr** handle) => Marshal.PtrToStringAnsi((IntPtr)(*handle)->str, (*handle)->cnt);
+
     // Kept apart from Main: the wrapper's types are found only once the start has run.
     [MethodImpl(MethodImplOptions.NoInlining)]
     static void Run(string wrapperPath)
@@ -141,6 +145,58 @@ unsafe class LabVIEW
         int** copy = null;
         ((delegate* unmanaged[Stdcall]<long*, void*, IlvTypeDescriptor*, int, LStr***, int>)table[34])(&id, &copy, &array, 1, null);
         Console.WriteLine("ConvertToLVType back: {0} elements, {1} {2} {3}", (*copy)[0], (*copy)[1], (*copy)[2], (*copy)[3]);
+
+        // A StringBuilder through LabVIEW's constructor, invoke and property nodes.
+        IlvTypeDescriptor stringTd = new IlvTypeDescriptor { typeCode = 0x30 }, refTd = new IlvTypeDescriptor { typeCode = 0x70 }, intTd = new IlvTypeDescriptor { typeCode = 0x03 };
+        char*[] triples = { S("System.Text.StringBuilder"), S("mscorlib"), S(""), S("System.String"), S("mscorlib"), S("") };
+        LStr** text = (LStr**)Marshal.AllocHGlobal(IntPtr.Size);
+        *text = (LStr*)Marshal.AllocHGlobal(4 + 5);
+        (*text)->cnt = 5;
+        Marshal.Copy(new[] { (byte)'H', (byte)'e', (byte)'l', (byte)'l', (byte)'o' }, 0, (IntPtr)(*text)->str, 5);
+        long sb, result;
+        int byVal = 0, length = 0, newLength = 5, isOK;
+        LStr** errStr = null;
+        int code;
+        fixed (char** wcharArr = triples)
+        {
+            byte** data = stackalloc byte*[] { (byte*)&text, (byte*)&result };
+            IlvTypeDescriptor** tds = stackalloc IlvTypeDescriptor*[] { &stringTd, &refTd };
+            code = ((delegate* unmanaged[Stdcall]<int, int, int*, long*, long, byte**, char**, IlvTypeDescriptor**, LStr***, int>)table[25])(0, 1, &byVal, &sb, 0, data, wcharArr, tds, &errStr);
+            Console.WriteLine("CreateInstanceInDomainNew StringBuilder(\"{0}\"): error {1}", Text(text), code);
+            code = ((delegate* unmanaged[Stdcall]<int, long, char*, int, int*, byte**, int, char**, int*, char**, IlvTypeDescriptor**, LStr***, int>)table[26])(20, sb, S("Append"), 1, &byVal, data, 0, null, null, wcharArr, tds, &errStr);
+            Console.WriteLine("InvokeMethod Append(\"{0}\"): error {1}, returned the same object: {2}", Text(text), code, new ObjectId(result).Target == new ObjectId(sb).Target);
+            ((delegate* unmanaged[Stdcall]<long, int, int>)table[36])(result, 0);
+
+            data[0] = (byte*)&length;
+            data[1] = (byte*)&newLength;
+            tds[0] = tds[1] = &intTd;
+            char** names = stackalloc char*[] { wcharArr[0], wcharArr[1], wcharArr[2], S("Length"), S("Length") };
+            int* isRead = stackalloc int[] { 1, 0 }, isField = stackalloc int[] { 0, 0 }, counts = stackalloc int[] { 1, 1 };
+            code = ((delegate* unmanaged[Stdcall]<long, int, byte**, int*, int*, int, int*, char**, IlvTypeDescriptor**, LStr***, int>)table[27])(sb, 20, data, isRead, isField, 2, counts, names, tds, &errStr);
+            Console.WriteLine("PropNodeSetGet: error {0}, Length was {1}, set to {2}", code, length, newLength);
+
+            data[0] = (byte*)&text;
+            tds[0] = &stringTd;
+            code = ((delegate* unmanaged[Stdcall]<int, long, char*, int, int*, byte**, int, char**, int*, char**, IlvTypeDescriptor**, LStr***, int>)table[26])(20, sb, S("ToString"), 0, null, data, 0, null, null, wcharArr, tds, &errStr);
+            Console.WriteLine("InvokeMethod ToString(): error {0}, \"{1}\"", code, Text(text));
+
+            LVAssembly mscorlib = new LVAssembly { asmName = wcharArr[1], asmPath = wcharArr[2] };
+            ((delegate* unmanaged[Stdcall]<long, LVAssembly*, char*, int*, LStr***, int>)table[35])(sb, &mscorlib, S("System.Object"), &isOK, &errStr);
+            Console.WriteLine("IsDownCastOK StringBuilder to System.Object: " + isOK);
+
+            long other, textId;
+            ((delegate* unmanaged[Stdcall]<void*, IlvTypeDescriptor*, LVAssembly*, char*, long*, LStr***, int>)table[33])(&text, &stringTd, null, null, &textId, null);
+            code = ((delegate* unmanaged[Stdcall]<int, LVAssembly*, char*, int, int*, long*, long*, long, LStr***, int>)table[24])(0, &mscorlib, wcharArr[0], 1, &byVal, &textId, &other, 0, &errStr);
+            ((delegate* unmanaged[Stdcall]<long, LVTypeInfo*, LStr***, int>)table[29])(other, &typeInfo, null);
+            Console.WriteLine("CreateInstanceInDomain {0} from the ObjectId of \"{1}\": error {2}", new string(typeInfo.typeName), Text(text), code);
+            ((delegate* unmanaged[Stdcall]<long, int, int>)table[36])(other, 0);
+        }
+        IUnknown* unknown;
+        code = ((delegate* unmanaged[Stdcall]<long, IUnknown**, LStr***, int>)table[31])(sb, &unknown, &errStr);
+        Console.WriteLine("GetIUnknownForObject: error {0}{1}", code, code != 0 ? " " + Text(errStr) : "");
+        ((delegate* unmanaged[Stdcall]<IUnknown*, long*, LStr***, int>)table[32])(unknown, &result, &errStr);
+        Console.WriteLine("GetObjectForIUnknown: the same object: {0}", new ObjectId(result).Target == new ObjectId(sb).Target);
+        Console.WriteLine("CloseInstance: error " + ((delegate* unmanaged[Stdcall]<long, int, int>)table[36])(sb, 0));
 
         CrossDomainServer.Instance.ShutdownDispatcher();
         Console.WriteLine("ShutdownDispatcher: done");

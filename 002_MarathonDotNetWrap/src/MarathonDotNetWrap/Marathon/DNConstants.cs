@@ -19,5 +19,6 @@ namespace NationalInstruments.LabVIEW
         public const Int32 kDNErrListingProps = 1178;
         public const Int32 kDNErrListingEvents = 1179;
         public const Int32 kDNErrUnsupportedType = 1180;
+        public const Int32 kDNErrMemberNotFound = 1181;
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace NationalInstruments.LabVIEW
 {
@@ -29,34 +31,63 @@ namespace NationalInstruments.LabVIEW
             m_convert.ConvertToLVTypeNew(obj, (void*)pLvData, (IlvTypeDescriptor*)td);
         }
 
-        public void InvokeProperty(Int32 invokeType, Type type, Object target, String propName, Type propType, Boolean isProperty, ref Object param, IntPtr td)
+        // Gets (getProp) or sets a property, looked up with the BindingFlags in invokeType.
+        public void InvokeProperty(Int32 invokeType, Type type, Object target, String propName, Type propType, Boolean getProp, ref Object param, IntPtr td)
         {
-            throw new NotImplementedException("issue 6");
+            PropertyInfo property = (PropertyInfo)FindMember(invokeType, type, propName, false);
+            if (getProp)
+                param = property.GetValue(target, null);
+            else
+                property.SetValue(target, param, null);
         }
 
-        public void GetSetField(Int32 invokeType, Type type, Object target, String fieldName, Boolean isField, ref Object param)
+        // Gets (getField) or sets a field, looked up with the BindingFlags in invokeType.
+        public void GetSetField(Int32 invokeType, Type type, Object target, String fieldName, Boolean getField, ref Object param)
         {
-            throw new NotImplementedException("issue 6");
+            FieldInfo field = (FieldInfo)FindMember(invokeType, type, fieldName, true);
+            if (getField)
+                param = field.GetValue(target);
+            else
+                field.SetValue(target, param);
+        }
+
+        public Type MemberType(Int32 invokeType, Type type, String name, Boolean isField)
+        {
+            MemberInfo member = FindMember(invokeType, type, name, isField);
+            return isField ? ((FieldInfo)member).FieldType : ((PropertyInfo)member).PropertyType;
+        }
+
+        private MemberInfo FindMember(Int32 invokeType, Type type, String name, Boolean isField)
+        {
+            MemberInfo member = isField ? (MemberInfo)type.GetField(name, (BindingFlags)invokeType) : type.GetProperty(name, (BindingFlags)invokeType);
+            if (member == null)
+                throw new DNError(DNConstants.kDNErrMemberNotFound, (isField ? "no field " : "no property ") + name + " in " + type.FullName);
+            return member;
+        }
+
+        public Object CreateInstance(Type type, Object[] args, Int32 isDesigntime, Int64 licenseContext)
+        {
+            return Activator.CreateInstance(type, args);
         }
 
         public Boolean IsDownCastOK(ObjectId objectId, Type type)
         {
-            throw new NotImplementedException("issue 6");
+            return type.IsInstanceOfType(objectId.Target);
         }
 
         public IntPtr GetIUnknownForObject(ObjectId objectId)
         {
-            throw new NotImplementedException("issue 6");
+            return Marshal.GetIUnknownForObject(objectId.Target);
         }
 
         public ObjectId GetObjectForIUnknown(IntPtr pIUnknown)
         {
-            throw new NotImplementedException("issue 6");
+            return new ObjectId(Marshal.GetObjectForIUnknown(pIUnknown));
         }
 
         public void FreeInstance(ObjectId objectId, Int32 removeObjFromSyncInvokeTable)
         {
-            throw new NotImplementedException("issue 6");
+            objectId.Finalize2();
         }
 
         public unsafe void GetTypeInfoForObject(ObjectId objectId, IntPtr pTypeInfo)

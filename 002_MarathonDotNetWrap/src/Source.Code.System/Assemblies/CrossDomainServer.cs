@@ -1303,22 +1303,218 @@ namespace NationalInstruments.LabVIEW
 
 		private unsafe Int32 DNCreateInstanceInDomain(Int32 isDesigntime, LVAssembly* lvAssembly, char* typeName, Int32 numParams, Int32* paramFlagArray, long* paramDataArray, long* pInstance, long licenseContext, LStr*** errStrOut)
 		{
-			throw new NotImplementedException("issue 6");
+			Int32 returnVal;
+			DNError dnErr;
+			returnVal = DNConstants.kNI_NOERROR;
+
+			try
+			{
+				Type type = GetType(lvAssembly, new String(typeName));
+				Object[] args = new Object[numParams];
+				for (Int32 i = 0; i < numParams; i++)
+				{
+					args[i] = new ObjectId(paramDataArray[i]).Target;
+				}
+				Object instance = m_runtime.CreateInstance(type, args, isDesigntime, licenseContext);
+				for (Int32 i = 0; i < numParams; i++)
+				{
+					if (paramFlagArray[i] != 0)
+					{
+						paramDataArray[i] = new ObjectId(args[i]).ToNative();
+					}
+				}
+				*pInstance = new ObjectId(instance).ToNative();
+			}
+			catch (Exception ex)
+			{
+				dnErr = DNError.DNErrorFromException(ex);
+				if(dnErr != null)
+				{
+					returnVal = DNError.ExtractErrorMsg(dnErr, errStrOut);
+				}
+				else
+				{
+					returnVal = DNConstants.kDNErrInternal;
+				}
+			}
+
+			return returnVal;
 		}
 
 		private unsafe Int32 DNCreateInstanceInDomainNew(Int32 isDesigntime, Int32 numParams, Int32* paramFlagArray, long* classInstance, long licenseContext, byte** LVData, char** wcharArr, IlvTypeDescriptor** tdrArr, LStr*** errStrOut)
 		{
-			throw new NotImplementedException("issue 6");
+			Int32 returnVal;
+			DNError dnErr;
+			returnVal = DNConstants.kNI_NOERROR;
+
+			try
+			{
+				Type type = GetTypeFromTriple(wcharArr, 0);
+				Object[] args = GetParams(numParams, paramFlagArray, LVData, wcharArr, tdrArr, new Type[numParams]);
+				Object instance = m_runtime.CreateInstance(type, args, isDesigntime, licenseContext);
+				SetByRefParams(args, paramFlagArray, LVData, tdrArr);
+				*classInstance = new ObjectId(instance).ToNative();
+			}
+			catch (Exception ex)
+			{
+				dnErr = DNError.DNErrorFromException(ex);
+				if(dnErr != null)
+				{
+					returnVal = DNError.ExtractErrorMsg(dnErr, errStrOut);
+				}
+				else
+				{
+					returnVal = DNConstants.kDNErrInternal;
+				}
+			}
+
+			return returnVal;
 		}
 
 		private unsafe Int32 DNInvokeMethod(Int32 invokeType, long objectId, char* methodName, Int32 numParams, Int32* paramFlagArray, byte** LVData, Int32 nProps, char** propArr, Int32* isField, char** wcharArr, IlvTypeDescriptor** tdrArr, LStr*** errStrOut)
 		{
-			throw new NotImplementedException("issue 6");
+			Int32 returnVal;
+			DNError dnErr;
+			returnVal = DNConstants.kNI_NOERROR;
+
+			try
+			{
+				Type type = GetTypeFromTriple(wcharArr, 0);
+				Object target = GetMembers(ref invokeType, ref type, new ObjectId(objectId).Target, propArr, isField, nProps);
+				Type[] paramTypes = new Type[numParams];
+				Object[] args = GetParams(numParams, paramFlagArray, LVData, wcharArr, tdrArr, paramTypes);
+				String name = new String(methodName);
+				MethodInfo method = type.GetMethod(name, (BindingFlags)invokeType, null, paramTypes, null);
+				if (method == null)
+				{
+					throw new DNError(DNConstants.kDNErrMemberNotFound, "no method " + name + " in " + type.FullName);
+				}
+				Object result = method.Invoke(target, args);
+				SetByRefParams(args, paramFlagArray, LVData, tdrArr);
+				if (method.ReturnType != typeof(void))
+				{
+					DNConvertToLVType(result, LVData[numParams], tdrArr[numParams]);
+				}
+			}
+			catch (Exception ex)
+			{
+				dnErr = DNError.DNErrorFromException(ex);
+				if(dnErr != null)
+				{
+					returnVal = DNError.ExtractErrorMsg(dnErr, errStrOut);
+				}
+				else
+				{
+					returnVal = DNConstants.kDNErrInternal;
+				}
+			}
+
+			return returnVal;
 		}
 
 		private unsafe Int32 DNPropNodeSetGet(long objectId, Int32 invokeType, byte** LVData, Int32* isRead, Int32* isFieldArr, Int32 numProplists, Int32* listCount, char** wcharArr, IlvTypeDescriptor** tdrArr, LStr*** errStrOut)
 		{
-			throw new NotImplementedException("issue 6");
+			Int32 returnVal;
+			DNError dnErr;
+			returnVal = DNConstants.kNI_NOERROR;
+
+			try
+			{
+				Type type = GetTypeFromTriple(wcharArr, 0);
+				Object target = new ObjectId(objectId).Target;
+				char** names = wcharArr + 3;
+				for (Int32 r = 0; r < numProplists; r++)
+				{
+					// Row r: a chain of listCount[r] names, the last one read or written.
+					Int32 last = listCount[r] - 1;
+					Int32 flags = invokeType;
+					Type ownerType = type;
+					Object owner = GetMembers(ref flags, ref ownerType, target, names, isFieldArr, last);
+					String name = new String(names[last]);
+					Object value = null;
+					if (isRead[r] == 0)
+					{
+						DNConvertToDNType(LVData[r], tdrArr[r], m_runtime.MemberType(flags, ownerType, name, isFieldArr[last] != 0), ref value);
+					}
+					GetSetMember(flags, ownerType, owner, name, isFieldArr[last], isRead[r] != 0, ref value);
+					if (isRead[r] != 0)
+					{
+						DNConvertToLVType(value, LVData[r], tdrArr[r]);
+					}
+					names += listCount[r];
+					isFieldArr += listCount[r];
+				}
+			}
+			catch (Exception ex)
+			{
+				dnErr = DNError.DNErrorFromException(ex);
+				if(dnErr != null)
+				{
+					returnVal = DNError.ExtractErrorMsg(dnErr, errStrOut);
+				}
+				else
+				{
+					returnVal = DNConstants.kDNErrInternal;
+				}
+			}
+
+			return returnVal;
+		}
+
+		// The type named by the triple (type name, assembly name, assembly path) at wcharArr[3 * index].
+		private unsafe Type GetTypeFromTriple(char** wcharArr, Int32 index)
+		{
+			return GetType(new String(wcharArr[3 * index]), new String(wcharArr[3 * index + 1]), new String(wcharArr[3 * index + 2]));
+		}
+
+		// Parameter i: LabVIEW data LVData[i], of the type named by the triple after the class's.
+		private unsafe Object[] GetParams(Int32 numParams, Int32* paramFlagArray, byte** LVData, char** wcharArr, IlvTypeDescriptor** tdrArr, Type[] paramTypes)
+		{
+			Object[] args = new Object[numParams];
+			for (Int32 i = 0; i < numParams; i++)
+			{
+				Type type = GetTypeFromTriple(wcharArr, i + 1);
+				DNConvertToDNType(LVData[i], tdrArr[i], type, ref args[i]);
+				paramTypes[i] = (paramFlagArray[i] != 0) ? type.MakeByRefType() : type;
+			}
+			return args;
+		}
+
+		private unsafe void SetByRefParams(Object[] args, Int32* paramFlagArray, byte** LVData, IlvTypeDescriptor** tdrArr)
+		{
+			for (Int32 i = 0; i < args.Length; i++)
+			{
+				if (paramFlagArray[i] != 0)
+				{
+					DNConvertToLVType(args[i], LVData[i], tdrArr[i]);
+				}
+			}
+		}
+
+		// Gets the properties or fields named one after the other, from target on.
+		private unsafe Object GetMembers(ref Int32 invokeType, ref Type type, Object target, char** names, Int32* isField, Int32 count)
+		{
+			for (Int32 i = 0; i < count; i++)
+			{
+				Object value = null;
+				GetSetMember(invokeType, type, target, new String(names[i]), isField[i], true, ref value);
+				target = value;
+				type = target.GetType();
+				invokeType = (Int32)(BindingFlags.Public | BindingFlags.Instance);
+			}
+			return target;
+		}
+
+		private void GetSetMember(Int32 invokeType, Type type, Object target, String name, Int32 isField, Boolean get, ref Object value)
+		{
+			if (isField != 0)
+			{
+				m_runtime.GetSetField(invokeType, type, target, name, get, ref value);
+			}
+			else
+			{
+				m_runtime.InvokeProperty(invokeType, type, target, name, null, get, ref value, IntPtr.Zero);
+			}
 		}
 
 		private unsafe Int32 DNRegisterEvent(Int32 bReg, LVAssembly* lvAssembly, char* typeName, long objectId, UInt32 eType, UInt32 eFlags, char* szEventName, void *vepp, UInt32 cookie, void* userParam, LStr*** errStrOut)
