@@ -31,6 +31,7 @@ namespace Shapes
         public int CompareTo(object other) => Side.CompareTo(((Square)other).Side);
         public void Swap(ref double side) { double old = Side; Side = side; side = old; }
         public void Fail() => throw new InvalidOperationException("square failed");
+        public void OnChanged(EventArgs e) => Changed?.Invoke(this, e);
 
         public class Corner { }
     }

@@ -17,6 +17,18 @@ unsafe class LabVIEW
         Run(Path.Combine(args[0], "NationalInstruments.LabVIEW260.dll"));
     }
 
+    static Delegate callback;
+
+    // LabVIEW's callback for the .NET event it registered for.
+    static void OnEvent(IntPtr cookie, IntPtr userParam, long eventArgs)
+    {
+        LVTypeInfo typeInfo;
+        ((delegate* unmanaged[Stdcall]<long, LVTypeInfo*, LStr***, int>)table[29])(eventArgs, &typeInfo, null);
+        Console.WriteLine("  event callback: cookie {0}, event args a {1}", cookie, new string(typeInfo.typeName));
+        ((delegate* unmanaged[Stdcall]<LVTypeInfo*, int>)table[30])(&typeInfo);
+        ((delegate* unmanaged[Stdcall]<long, int, int>)table[36])(eventArgs, 0);
+    }
+
     static char* S(string s) => (char*)Marshal.StringToHGlobalUni(s);
 
     static string Text(LStr** handle) => Marshal.PtrToStringAnsi((IntPtr)(*handle)->str, (*handle)->cnt);
@@ -190,6 +202,24 @@ unsafe class LabVIEW
             ((delegate* unmanaged[Stdcall]<long, LVTypeInfo*, LStr***, int>)table[29])(other, &typeInfo, null);
             Console.WriteLine("CreateInstanceInDomain {0} from the ObjectId of \"{1}\": error {2}", new string(typeInfo.typeName), Text(text), code);
             ((delegate* unmanaged[Stdcall]<long, int, int>)table[36])(other, 0);
+
+            // .NET events call LabVIEW back: the domain's AssemblyLoad, fired by a load through the table.
+            long domain = 0;
+            data[0] = (byte*)&domain;
+            tds[0] = &refTd;
+            char** domainNames = stackalloc char*[] { S("System.AppDomain"), wcharArr[1], wcharArr[2], S("CurrentDomain") };
+            ((delegate* unmanaged[Stdcall]<long, int, byte**, int*, int*, int, int*, char**, IlvTypeDescriptor**, LStr***, int>)table[27])(0, 24, data, isRead, isField, 1, counts, domainNames, tds, &errStr);
+            callback = new LVEventCallback(OnEvent);
+            void* vepp = (void*)Marshal.GetFunctionPointerForDelegate(callback);
+            code = ((delegate* unmanaged[Stdcall]<int, LVAssembly*, char*, long, uint, uint, char*, void*, uint, void*, LStr***, int>)table[28])(1, &mscorlib, domainNames[0], domain, 0, 0, S("AssemblyLoad"), vepp, 1, null, &errStr);
+            Console.WriteLine("RegisterEvent AppDomain.AssemblyLoad: error " + code);
+            LVAssembly xml = new LVAssembly { asmName = S("System.Xml.Linq, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"), asmPath = wcharArr[2] }, xmlOut;
+            int isDifferent;
+            ((delegate* unmanaged[Stdcall]<LVAssembly*, LVAssembly*, int*, int>)table[7])(&xml, &xmlOut, &isDifferent);
+            ((delegate* unmanaged[Stdcall]<int, LVAssembly*, char*, long, uint, uint, char*, void*, uint, void*, LStr***, int>)table[28])(0, &mscorlib, domainNames[0], domain, 0, 0, S("AssemblyLoad"), vepp, 1, null, &errStr);
+            xml.asmName = S("System.Numerics, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
+            ((delegate* unmanaged[Stdcall]<LVAssembly*, LVAssembly*, int*, int>)table[7])(&xml, &xmlOut, &isDifferent);
+            Console.WriteLine("RegisterEvent unregistered, then {0} loaded: no callback", new string(xmlOut.asmName));
         }
         IUnknown* unknown;
         code = ((delegate* unmanaged[Stdcall]<long, IUnknown**, LStr***, int>)table[31])(sb, &unknown, &errStr);

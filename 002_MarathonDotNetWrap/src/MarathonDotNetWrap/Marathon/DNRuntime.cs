@@ -1,9 +1,13 @@
 using System;
+using System.Collections;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
 namespace NationalInstruments.LabVIEW
 {
+    // LabVIEW's callback for a .NET event: the registration's cookie and user parameter, the event args' ObjectId.
+    public delegate void LVEventCallback(IntPtr cookie, IntPtr userParam, Int64 eventArgs);
+
     // ------------------------------------------------------------
     /// <summary>
     /// Does the work that CrossDomainServer asks of it: conversions,
@@ -87,6 +91,11 @@ namespace NationalInstruments.LabVIEW
 
         public void FreeInstance(ObjectId objectId, Int32 removeObjFromSyncInvokeTable)
         {
+            if (removeObjFromSyncInvokeTable != 0)
+            {
+                lock (m_events)
+                    RemoveEvents(objectId.Target, null, IntPtr.Zero);
+            }
             objectId.Finalize2();
         }
 
@@ -100,9 +109,65 @@ namespace NationalInstruments.LabVIEW
             DNObjUtils.FreeTypeInfo((LVTypeInfo*)pTypeInfo);
         }
 
+        // Hooks (isReg) or unhooks a handler on the named event of target (of type, for a static
+        // event) that calls LabVIEW's callback vepp with the cookie, userParam and the event args.
         public void RegisterEvent(Boolean isReg, Type type, ObjectId target, Int32 eType, Int32 eFlags, String eventName, IntPtr vepp, IntPtr cookie, IntPtr userParam)
         {
-            throw new NotImplementedException("issue 7");
+            EventInfo info = type.GetEvent(eventName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
+            if (info == null)
+                throw new DNError(DNConstants.kDNErrMemberNotFound, "no event " + eventName + " in " + type.FullName);
+            Object obj = target.Target;
+            lock (m_events)
+            {
+                if (isReg)
+                {
+                    LVEventCallback callback = (LVEventCallback)Marshal.GetDelegateForFunctionPointer(vepp, typeof(LVEventCallback));
+                    EventRegistration registration = new EventRegistration(obj, info, callback, cookie, userParam);
+                    info.AddEventHandler(obj, registration.Handler);
+                    m_events.Add(registration);
+                }
+                else
+                    RemoveEvents(obj, info.Name, cookie);
+            }
+        }
+
+        // Unhooks obj's handlers: those of the event and cookie, or all of them when eventName is null.
+        private void RemoveEvents(Object obj, String eventName, IntPtr cookie)
+        {
+            for (int i = m_events.Count - 1; i >= 0; i--)
+            {
+                EventRegistration registration = (EventRegistration)m_events[i];
+                if (registration.Target == obj && (eventName == null || (registration.Event.Name == eventName && registration.Cookie == cookie)))
+                {
+                    registration.Event.RemoveEventHandler(obj, registration.Handler);
+                    m_events.RemoveAt(i);
+                }
+            }
+        }
+
+        private sealed class EventRegistration
+        {
+            public EventRegistration(Object target, EventInfo info, LVEventCallback callback, IntPtr cookie, IntPtr userParam)
+            {
+                Target = target;
+                Event = info;
+                Cookie = cookie;
+                m_callback = callback;
+                m_userParam = userParam;
+                Handler = Delegate.CreateDelegate(info.EventHandlerType, this, typeof(EventRegistration).GetMethod("OnEvent"));
+            }
+
+            public void OnEvent(Object sender, EventArgs e)
+            {
+                m_callback(Cookie, m_userParam, new ObjectId(e).ToNative());
+            }
+
+            public readonly Object Target;
+            public readonly EventInfo Event;
+            public readonly IntPtr Cookie;
+            public readonly Delegate Handler;
+            private readonly LVEventCallback m_callback;
+            private readonly IntPtr m_userParam;
         }
 
         public String GetRuntimeLicenseKey(String typeName)
@@ -116,5 +181,6 @@ namespace NationalInstruments.LabVIEW
         }
 
         private LVConvert m_convert;
+        private ArrayList m_events = new ArrayList();
     } // DNRuntime
 }
