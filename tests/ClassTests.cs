@@ -26,7 +26,8 @@ public unsafe class ClassTests
                 n++;
             var classes = Strings(info.namespaces[n].classes, info.namespaces[n].numClasses);
             Assert.Equal(flags == 0, classes.Remove("Shape"));
-            Assert.Equal(new[] { "Square", "Square+Corner" }, classes.ToArray());
+            classes.Sort();
+            Assert.Equal(new[] { "Licensed", "Square", "Square+Corner" }, classes.ToArray());
             Assert.Equal(0, ((delegate* unmanaged[Stdcall]<LVNamespaceInfo**, int, int>)Host.Table[11])(&info.namespaces, info.numNamespaces));
             Assert.True(info.namespaces == null);
         }

@@ -35,4 +35,10 @@ namespace Shapes
 
         public class Corner { }
     }
+
+    [LicenseProvider(typeof(LicFileLicenseProvider))]
+    public class Licensed
+    {
+        public Licensed() { LicenseManager.Validate(typeof(Licensed), this).Dispose(); }
+    }
 }

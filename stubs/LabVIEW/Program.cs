@@ -1,6 +1,7 @@
 // Stand-in for LabVIEW, the host program, which can't be had here: it starts the
 // .NET side through 001 with the folder of the wrapper, and calls the function table.
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -221,6 +222,28 @@ unsafe class LabVIEW
             ((delegate* unmanaged[Stdcall]<LVAssembly*, LVAssembly*, int*, int>)table[7])(&xml, &xmlOut, &isDifferent);
             Console.WriteLine("RegisterEvent unregistered, then {0} loaded: no callback", new string(xmlOut.asmName));
         }
+        // Licences: a component that LicFileLicenseProvider guards, with no .lic file and no key here.
+        fixed (char* name = "LabVIEW", path = typeof(LicensedComponent).Assembly.Location, type = "LicensedComponent")
+        {
+            LVAssembly self = new LVAssembly { asmName = name, asmPath = path };
+            long context, instance;
+            char* key = null;
+            var create = (delegate* unmanaged[Stdcall]<int, LVAssembly*, char*, int, int*, long*, long*, long, LStr***, int>)table[24];
+            code = create(1, &self, type, 0, null, null, &instance, 0, &errStr);
+            Console.WriteLine("CreateInstanceInDomain at design time: error {0}, {1}", code, Text(errStr));
+            code = ((delegate* unmanaged[Stdcall]<LVAssembly*, char*, char**, LStr***, int>)table[22])(&self, type, &key, &errStr);
+            Console.WriteLine("GetRuntimeLicenseKey: error {0}, {1}", code, key == null ? "no key granted" : Marshal.PtrToStringBSTR((IntPtr)key));
+            code = ((delegate* unmanaged[Stdcall]<LVAssembly*, char*, char*, LStr***, int>)table[23])(&self, type, (char*)Marshal.StringToBSTR("a made-up key"), &errStr);
+            Console.WriteLine("SetRuntimeLicenseKey \"a made-up key\": error {0}, then CreateInstanceInDomain at run time: error {1}", code, create(0, &self, type, 0, null, null, &instance, 0, &errStr));
+
+            ((delegate* unmanaged[Stdcall]<long*, int, LStr***, int>)table[37])(&context, 1, &errStr);
+            ((delegate* unmanaged[Stdcall]<long, LVAssembly*, char*, char*, LStr***, int>)table[40])(context, &self, type, (char*)Marshal.StringToBSTR("another made-up key"), &errStr);
+            ((delegate* unmanaged[Stdcall]<long, LVAssembly*, char*, char**, LStr***, int>)table[39])(context, &self, type, &key, &errStr);
+            code = create(0, &self, type, 0, null, null, &instance, context, &errStr);
+            Console.WriteLine("CreateLicenseContext (run time), SetSavedLicenseKey, GetSavedLicenseKey \"{0}\", CreateInstanceInDomain in it: error {1}", Marshal.PtrToStringBSTR((IntPtr)key), code);
+            Console.WriteLine("DestroyLicenseContext: error " + ((delegate* unmanaged[Stdcall]<long, LStr***, int>)table[38])(context, &errStr));
+        }
+
         IUnknown* unknown;
         code = ((delegate* unmanaged[Stdcall]<long, IUnknown**, LStr***, int>)table[31])(sb, &unknown, &errStr);
         Console.WriteLine("GetIUnknownForObject: error {0}{1}", code, code != 0 ? " " + Text(errStr) : "");
@@ -230,5 +253,15 @@ unsafe class LabVIEW
 
         CrossDomainServer.Instance.ShutdownDispatcher();
         Console.WriteLine("ShutdownDispatcher: done");
+    }
+}
+
+// A component that LicFileLicenseProvider guards, as a user's .NET assembly would hold.
+[LicenseProvider(typeof(LicFileLicenseProvider))]
+public class LicensedComponent
+{
+    public LicensedComponent()
+    {
+        LicenseManager.Validate(typeof(LicensedComponent), this).Dispose();
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.ComponentModel;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
@@ -69,9 +70,14 @@ namespace NationalInstruments.LabVIEW
             return member;
         }
 
+        // Creates in the host's licence context when it passes one, else in this runtime's
+        // design-time or run-time one: the component's own licence provider decides.
         public Object CreateInstance(Type type, Object[] args, Int32 isDesigntime, Int64 licenseContext)
         {
-            return Activator.CreateInstance(type, args);
+            LicenseContext context = (isDesigntime != 0) ? m_designtimeContext : m_runtimeContext;
+            if (licenseContext != 0)
+                context = (LVLicenseContext)new ObjectId(licenseContext).Target;
+            return LicenseManager.CreateWithContext(type, context, args);
         }
 
         public Boolean IsDownCastOK(ObjectId objectId, Type type)
@@ -170,17 +176,21 @@ namespace NationalInstruments.LabVIEW
             private readonly IntPtr m_userParam;
         }
 
+        // The key that a design-time creation of the type was granted.
         public String GetRuntimeLicenseKey(String typeName)
         {
-            throw new NotImplementedException("issue 8");
+            return m_designtimeContext.GetSavedLicenseKey(typeName);
         }
 
+        // The key that later run-time creations of the type present.
         public void SetRuntimeLicenseKey(String typeName, String licenseKey)
         {
-            throw new NotImplementedException("issue 8");
+            m_runtimeContext.SetSavedLicenseKey(typeName, licenseKey);
         }
 
         private LVConvert m_convert;
         private ArrayList m_events = new ArrayList();
+        private LVLicenseContext m_designtimeContext = new LVLicenseContext(LicenseUsageMode.Designtime);
+        private LVLicenseContext m_runtimeContext = new LVLicenseContext(LicenseUsageMode.Runtime);
     } // DNRuntime
 }

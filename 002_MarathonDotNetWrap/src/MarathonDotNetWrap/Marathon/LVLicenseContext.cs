@@ -35,7 +35,12 @@ namespace NationalInstruments.LabVIEW
 
         public override void SetSavedLicenseKey(Type type, String key)
         {
-            m_keys[type.FullName] = key;
+            SetSavedLicenseKey(type.FullName, key);
+        }
+
+        public void SetSavedLicenseKey(String typeName, String key)
+        {
+            m_keys[typeName] = key;
         }
 
         private LicenseUsageMode m_usageMode;
