@@ -206,10 +206,16 @@ namespace NationalInstruments.LabVIEW
         // A type's name and its assembly, as LabVIEW finds it again.
         public static unsafe void ToTypeInfo(Type type, LVTypeInfo* pTypeInfo)
         {
-            String path = GetAssemblyPath(type.Assembly);
             pTypeInfo->typeName = ToUnicodeString(type.ToString());
-            pTypeInfo->assembly.asmName = ToUnicodeString(type.Assembly.FullName);
-            pTypeInfo->assembly.asmPath = (path == null) ? null : ToUnicodeString(path);
+            ToLVAssembly(type.Assembly, &pTypeInfo->assembly);
+        }
+
+        // An assembly's full name and its path (none for the GAC), as LabVIEW loads it again.
+        public static unsafe void ToLVAssembly(Assembly assembly, LVAssembly* pAssembly)
+        {
+            String path = GetAssemblyPath(assembly);
+            pAssembly->asmName = ToUnicodeString(assembly.FullName);
+            pAssembly->asmPath = (path == null) ? null : ToUnicodeString(path);
         }
 
         // Writes a string into a LabVIEW string handle, made or resized through Module1.

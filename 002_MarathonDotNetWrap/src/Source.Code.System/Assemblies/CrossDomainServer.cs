@@ -724,9 +724,7 @@ namespace NationalInstruments.LabVIEW
 			try
 			{
 				Assembly assembly = GetAssembly(lvAssemblyIn);
-				lvAssemblyOut->asmName = DNObjUtils.ToUnicodeString(assembly.FullName);
-				String path = DNObjUtils.GetAssemblyPath(assembly);
-				lvAssemblyOut->asmPath = (path == null) ? null : DNObjUtils.ToUnicodeString(path);
+				DNObjUtils.ToLVAssembly(assembly, lvAssemblyOut);
 				*pIsDifferentAssembly = DNObjUtils.AssemblyEqualsIgnoreVersion(assembly, new String(lvAssemblyIn->asmName)) ? 0 : 1;
 			}
 			catch(Exception ex)
