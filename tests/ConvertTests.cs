@@ -94,6 +94,9 @@ public unsafe class ConvertTests
         Assert.Equal(5.0, ((double*)(*back + 2))[5]);
 
         td.numDims = 1;
+        element.typeCode = 0x07;
+        (*handle)[0] = 1;
+        Assert.Equal(new uint[] { 3 }, Target(ToDN(&handle, &td)));
         element.typeCode = 0x03;
         int** empty = null;
         id = ToDN(&empty, &td);

@@ -88,7 +88,7 @@ namespace NationalInstruments.LabVIEW
             if (td->numDims == 1 && count > 0 && elementType == DefaultType(elemTd))
             {
                 Array primitives = CopyToPrimativeArray(elems, elementType, bounds);
-                if (primitives != null)
+                if (primitives != null && primitives.GetType().GetElementType() == elementType)
                     return primitives;
             }
             Array arr = Array.CreateInstance(elementType, lengths);
