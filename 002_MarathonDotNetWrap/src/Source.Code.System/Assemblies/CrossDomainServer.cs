@@ -465,17 +465,17 @@ namespace NationalInstruments.LabVIEW
 				Type type;
 				String key = assemblyName+typeName;
 
-				if (m_Types.Contains(key) == false)
+				if (LookUpType(key) == false)
 				{
 					type = assembly.GetType(typeName);
 					if (type != null)
 					{
-						m_Types[key] = type;
+						AddType(type, key);
 					}
 				}
 				else
 				{
-					type = (Type)m_Types[key];
+					type = RetrieveType(key);
 				}
 
 				if (type == null)
@@ -1230,7 +1230,7 @@ namespace NationalInstruments.LabVIEW
 			{
 				String propName = new String(propertyName);
 				Type lvType = GetType(lvAssembly, new String(typeName));
-				Type propType = GetType(lvPropTypeAssembly, propName);
+				Type propType = GetType(lvPropTypeAssembly, new String(propTypeName));
 				ObjectId paramId = new ObjectId((Int64)(*pParam));
 				objParam = paramId.Target;
 				ObjectId targetObjId = new ObjectId((Int64)objectId);
@@ -1978,7 +1978,7 @@ namespace NationalInstruments.LabVIEW
 		{
 			BinaryClientFormatterSinkProvider clientProvider = new BinaryClientFormatterSinkProvider();
 			BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
-			serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
+			serverProvider.TypeFilterLevel = TypeFilterLevel.Low;
 
 			Guid guid = Guid.NewGuid();
 			String uniqueStringRep = guid.ToString();
