@@ -1,5 +1,5 @@
 // Stand-in for LabVIEW, the host program, which can't be had here: it starts the
-// .NET side through 001 with the folder of the wrapper, and calls the function table.
+// .NET side through Source with the folder of the wrapper, and calls the function table.
 using System;
 using System.ComponentModel;
 using System.IO;
