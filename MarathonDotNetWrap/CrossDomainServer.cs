@@ -1735,7 +1735,7 @@ namespace NationalInstruments.LabVIEW
 				DNConvertToLVType(objId.Target, pLvData, td);
 				if (bFreeData != 0)
 				{
-					objId.Finalize2();
+					objId.Free();
 				}
 			}
 			catch (Exception ex)
@@ -1850,7 +1850,7 @@ namespace NationalInstruments.LabVIEW
 				if (licenseContext != 0)
 				{
 					ObjectId obj = new ObjectId(licenseContext);
-					obj.Finalize2();
+					obj.Free();
 				}
 
 

@@ -102,7 +102,7 @@ namespace NationalInstruments.LabVIEW
                 lock (m_events)
                     RemoveEvents(objectId.Target, null, IntPtr.Zero);
             }
-            objectId.Finalize2();
+            objectId.Free();
         }
 
         public unsafe void GetTypeInfoForObject(ObjectId objectId, IntPtr pTypeInfo)

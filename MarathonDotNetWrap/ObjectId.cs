@@ -39,7 +39,7 @@ namespace NationalInstruments.LabVIEW
             m_ref = (IntPtr)reference;
         }
 
-        public void Finalize2()
+        public void Free()
         {
             if (m_ref != IntPtr.Zero)
             {
