@@ -202,7 +202,6 @@ namespace NationalInstruments.LabVIEW
 			int errorOccurred = 0;
 			try
 			{
-				AppDomain appDomain = AppDomain;
 				Assembly[] loadedAssemblies = AppDomain.CurrentDomain.GetAssemblies();
 				if(loadedAssemblies != null)
 				{
@@ -508,7 +507,7 @@ namespace NationalInstruments.LabVIEW
 				}
 				else
 				{
-					type = (Type)RetrieveType (key);
+					type = RetrieveType (key);
 				}
 
 				if (type == null)
@@ -908,8 +907,7 @@ namespace NationalInstruments.LabVIEW
 			{
 				*ppMethodList = null;
 				Type type = GetType(lvAssembly, new String(typeName));
-				byte loadMethsByte = (bLoadMeths == 0) ? (byte)0 : (byte)1;
-				DNReflect.ListMethodsInClass(type, ppMethodList, loadMethsByte != 0);
+				DNReflect.ListMethodsInClass(type, ppMethodList, bLoadMeths != 0);
 			}
 			catch( Exception ex)
 			{
@@ -921,10 +919,9 @@ namespace NationalInstruments.LabVIEW
 				if(returnVal != DNConstants.kNI_NOERROR)
 				{
 					//Need to free the *ppMethodList if it is not null
-					ulong methodListPtr = (ulong)*ppMethodList;
-					if(methodListPtr != 0)
+					if(*ppMethodList != null)
 					{
-						DNFreeLVMethList((LVMethList*)methodListPtr);
+						DNFreeLVMethList(*ppMethodList);
 						*ppMethodList = null;
 					}
 				}
@@ -977,10 +974,9 @@ namespace NationalInstruments.LabVIEW
 				if(returnVal != DNConstants.kNI_NOERROR)
 				{
 					//Need to free the *ppPropList if it is not null
-					ulong propListPtr = (ulong)*ppPropList;
-					if(propListPtr != 0)
+					if(*ppPropList != null)
 					{
-						DNFreeLVPropList((LVPropList*)propListPtr);
+						DNFreeLVPropList(*ppPropList);
 						*ppPropList = null;
 					}
 				}
@@ -1034,10 +1030,9 @@ namespace NationalInstruments.LabVIEW
 				if(returnVal != DNConstants.kNI_NOERROR)
 				{
 					//Need to free the *ppEventList if it is not null
-					ulong eventListPtr = (ulong)*ppEventList;
-					if(eventListPtr != 0)
+					if(*ppEventList != null)
 					{
-						DNFreeLVEventList((LVEventList*)eventListPtr);
+						DNFreeLVEventList(*ppEventList);
 						*ppEventList = null;
 					}
 				}
@@ -1231,13 +1226,13 @@ namespace NationalInstruments.LabVIEW
 				String propName = new String(propertyName);
 				Type lvType = GetType(lvAssembly, new String(typeName));
 				Type propType = GetType(lvPropTypeAssembly, new String(propTypeName));
-				ObjectId paramId = new ObjectId((Int64)(*pParam));
+				ObjectId paramId = new ObjectId(*pParam);
 				objParam = paramId.Target;
-				ObjectId targetObjId = new ObjectId((Int64)objectId);
+				ObjectId targetObjId = new ObjectId(objectId);
 				Object targetObj = targetObjId.Target;
                 IntPtr tdPtr = (IntPtr)(*td);
 
-				Boolean isProperty = (getProp != 0) ? true : false;
+				Boolean isProperty = getProp != 0;
 
 				m_runtime.InvokeProperty(invokeType, lvType, targetObj, propName, propType, isProperty, ref objParam, tdPtr);
 				paramId = new ObjectId(objParam);
@@ -1271,12 +1266,12 @@ namespace NationalInstruments.LabVIEW
 			{
 				Type lvType = GetType(lvAssembly, new String(typeName));
 
-				ObjectId paramId = new ObjectId((Int64)(*pParam));
+				ObjectId paramId = new ObjectId(*pParam);
 				objParam = paramId.Target;
-				ObjectId targetObjId = new ObjectId((Int64)objectId);
+				ObjectId targetObjId = new ObjectId(objectId);
 				Object targetObj = targetObjId.Target;
 
-				Boolean isField = (getField != 0) ? true : false;
+				Boolean isField = getField != 0;
 
 				m_runtime.GetSetField(invokeType, lvType, targetObj, new String(fieldName), isField, ref objParam);
 
@@ -1532,9 +1527,9 @@ namespace NationalInstruments.LabVIEW
                 IntPtr cookieObject = (IntPtr)cookie;
 
                 IntPtr eventInfoInteropStruct = (IntPtr) vepp;
-				ObjectId targetObjId = new ObjectId((Int64)objectId);
+				ObjectId targetObjId = new ObjectId(objectId);
 
-				Boolean isReg = (bReg != 0) ? true : false;
+				Boolean isReg = bReg != 0;
 								
                 m_runtime.RegisterEvent (isReg, lvType, targetObjId, (Int32)eType, (Int32)eFlags, eventName, eventInfoInteropStruct, cookieObject, userDefinedParam);
 			}
@@ -1564,7 +1559,7 @@ namespace NationalInstruments.LabVIEW
 			{
 				IntPtr typeInfoPtr = (IntPtr)pTypeInfo;
 
-				ObjectId objParamId = new ObjectId((Int64)objectId);
+				ObjectId objParamId = new ObjectId(objectId);
 				m_runtime.GetTypeInfoForObject(objParamId, typeInfoPtr);
 			}
 			catch (Exception ex)
@@ -1623,7 +1618,7 @@ namespace NationalInstruments.LabVIEW
 
 			try
 			{
-				ObjectId objParamId = new ObjectId((Int64)objectId);
+				ObjectId objParamId = new ObjectId(objectId);
 				IntPtr iUnknownVal = m_runtime.GetIUnknownForObject(objParamId);
 				*ppIUnknown = (IUnknown*) iUnknownVal.ToPointer();
 			}
@@ -1764,7 +1759,7 @@ namespace NationalInstruments.LabVIEW
 			{
 				Type type = GetType(lvAssembly, new String(typeName));
 
-				ObjectId objParamId = new ObjectId((Int64)objectId);
+				ObjectId objParamId = new ObjectId(objectId);
 				*isOK = m_runtime.IsDownCastOK(objParamId, type) ? 1 : 0;
 			}
 			catch (Exception ex)
@@ -1994,7 +1989,7 @@ namespace NationalInstruments.LabVIEW
 			IpcChannel channel = new IpcChannel (properties, clientProvider, serverProvider);
 			m_channel = channel;
 
-			ChannelServices.RegisterChannel ((IpcChannel)channel, false);
+			ChannelServices.RegisterChannel (channel, false);
 		}
 
 		private static unsafe void UnhandledAppDomainException(Object sender, UnhandledExceptionEventArgs eventArgs)
@@ -2002,8 +1997,7 @@ namespace NationalInstruments.LabVIEW
 			Exception e =  (Exception) eventArgs.ExceptionObject;
 			if (e != null)
 			{
-				IntPtr ptr = (IntPtr)DNObjUtils.ToAnsiString(e.StackTrace);
-				Module1.LogUnhandledDotNetExceptionException((char*) ptr.ToPointer());
+				Module1.LogUnhandledDotNetExceptionException((char*)DNObjUtils.ToAnsiString(e.StackTrace));
 			}						
 		}
 

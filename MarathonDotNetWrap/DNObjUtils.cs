@@ -165,7 +165,7 @@ namespace NationalInstruments.LabVIEW
         // ---------------------------------------------------
         public static unsafe void Free(void* arg)
         {
-            if (arg != (void*)null)
+            if (arg != null)
             {
                 Module1.free(arg);
             }

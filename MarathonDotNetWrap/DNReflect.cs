@@ -25,7 +25,7 @@ namespace NationalInstruments.LabVIEW
         public unsafe static void ListMethodsInClass(System.Type type, LVMethList **ppMethList, Boolean bLoadMeths)
         {
             // Call into the internal version of the function
-            if (type == (System.Type)null)
+            if (type == null)
                 throw new ArgumentNullException("type");
             LVMethList* methList = (LVMethList*)DNObjUtils.Calloc((uint)sizeof(LVMethList));
             *ppMethList = methList;
@@ -35,7 +35,7 @@ namespace NationalInstruments.LabVIEW
         public unsafe static void ListPropsInClass(System.Type type, LVPropList **ppPropList) 
         {
             // Call into the internal version of the function
-            if (type == (System.Type)null)
+            if (type == null)
                 throw new ArgumentNullException("type");
             LVPropList* propList = (LVPropList*)DNObjUtils.Calloc((uint)sizeof(LVPropList));
             *ppPropList = propList;
@@ -45,7 +45,7 @@ namespace NationalInstruments.LabVIEW
         public unsafe static void ListEventsInClass(System.Type type, LVEventList **ppEventList) 
         {
             // Call into the internal version of the function
-            if (type == (System.Type)null)
+            if (type == null)
                 throw new ArgumentNullException("type");
             LVEventList* eventList = (LVEventList*)DNObjUtils.Calloc((uint)sizeof(LVEventList));
             *ppEventList = eventList;

@@ -39,7 +39,7 @@ namespace NationalInstruments.LabVIEW
 		// -------------------------------------
 		unsafe public ObjectId ConvertToDNType(void *pLvData, IlvTypeDescriptor* td, Type type)
 		{
-			if (pLvData == (void*)0)
+			if (pLvData == null)
 				return ObjectId.Zero;  // null cluster
 
 			object obj = ConvertToObject(pLvData, td, type);
@@ -48,7 +48,7 @@ namespace NationalInstruments.LabVIEW
 
         unsafe public void ConvertToLVTypeNew(Object obj, void* pLvData, IlvTypeDescriptor* td)
         {
-            if (pLvData == (void*)0 || obj == null)
+            if (pLvData == null || obj == null)
                 return;
 
             ConvertToLVType(obj, pLvData, td);
@@ -56,7 +56,7 @@ namespace NationalInstruments.LabVIEW
 
         unsafe public Object ConvertToDNTypeNew(void *pLvData, IlvTypeDescriptor* td, Type type)
         {
-            if (pLvData == (void*)0)
+            if (pLvData == null)
                 return null;
 
             return ConvertToObject(pLvData, td, type);
@@ -100,15 +100,15 @@ namespace NationalInstruments.LabVIEW
         public static Single FromFS(Single data) { return data; }
         public static Double FromFD(Double data) { return data; }
         public static Decimal FromFDDec(Double data) { return (Decimal)data; }
-        public static bool FromBoolCode(Byte data) { return (data == 1 ? true : false);   }
+        public static bool FromBoolCode(Byte data) { return data == 1; }
 
         public static unsafe String FromPathCode(PathRef* data)
         {
-            byte** pStr = (byte**)0;
+            byte** pStr = null;
             String ret = null;
             try
             {
-                if (data != (PathRef*)0 && Module1.FIsAPath(data) != 0)
+                if (data != null && Module1.FIsAPath(data) != 0)
                 {
                     pStr = Module1.PathToCString(data);
                     ret = new String((sbyte*)*pStr);
@@ -118,8 +118,8 @@ namespace NationalInstruments.LabVIEW
             }
             finally
             {
-                if (pStr != (byte**)0)
-                    Module1.DSDisposeHandle((void*)pStr);
+                if (pStr != null)
+                    Module1.DSDisposeHandle(pStr);
             }
             return ret;
         }
@@ -167,7 +167,7 @@ namespace NationalInstruments.LabVIEW
 				System.Int32[] returnArray = new System.Int32[arrayBounds[0].numElems];
 				if (returnArray != null)
 				{
-					System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)(void *)arrP, 
+					System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)arrP, 
 						returnArray, 0, returnArray.Length);
 				}
 				arr = returnArray;
@@ -177,7 +177,7 @@ namespace NationalInstruments.LabVIEW
 				System.Double[] returnArray = new System.Double[arrayBounds[0].numElems];
 				if (returnArray != null)
 				{
-					System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)(void *)arrP, 
+					System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)arrP, 
 						returnArray, 0, returnArray.Length);
 				}
 				arr = returnArray;
@@ -187,7 +187,7 @@ namespace NationalInstruments.LabVIEW
 				System.Single[] returnArray = new System.Single[arrayBounds[0].numElems];
 				if (returnArray != null)
 				{
-					System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)(void *)arrP, 
+					System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)arrP, 
 						returnArray, 0, returnArray.Length);
 				}
 				arr = returnArray;
@@ -197,7 +197,7 @@ namespace NationalInstruments.LabVIEW
 				System.Int16[] returnArray = new System.Int16[arrayBounds[0].numElems];
 				if (returnArray != null)
 				{
-					System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)(void *)arrP, 
+					System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)arrP, 
 						returnArray, 0, returnArray.Length);
 				}
 				arr = returnArray;
@@ -207,7 +207,7 @@ namespace NationalInstruments.LabVIEW
 				System.Int64[] returnArray = new System.Int64[arrayBounds[0].numElems];
 				if (returnArray != null)
 				{
-					System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)(void *)arrP, 
+					System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)arrP, 
 						returnArray, 0, returnArray.Length);
 				}
 				arr = returnArray;
@@ -217,7 +217,7 @@ namespace NationalInstruments.LabVIEW
 				System.Char[] returnArray = new System.Char[arrayBounds[0].numElems];
 				if (returnArray != null)
 				{
-                    System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)(void *)arrP, 
+                    System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)arrP, 
 						returnArray, 0, returnArray.Length);
                 }
 				arr = returnArray;
@@ -227,7 +227,7 @@ namespace NationalInstruments.LabVIEW
 				System.Byte[] returnArray = new System.Byte[arrayBounds[0].numElems];
 				if (returnArray != null)
 				{
-                    System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)(void *)arrP, 
+                    System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)arrP, 
 						returnArray, 0, returnArray.Length);
                 }
 				arr = returnArray;
@@ -248,8 +248,8 @@ namespace NationalInstruments.LabVIEW
 				System.Int32[] arr = pArray as System.Int32[];
 				if (arr != null)
 				{
-					System.Runtime.InteropServices.Marshal.Copy(((Int32[])(Array)arr), 0, (System.IntPtr)(void *)arrP, 
-						((Int32[])(Array)arr).Length);
+					System.Runtime.InteropServices.Marshal.Copy(arr, 0, (System.IntPtr)arrP, 
+						arr.Length);
 					isCopied = true;
 				}
 			}
@@ -258,8 +258,8 @@ namespace NationalInstruments.LabVIEW
 				System.Double[] arr = pArray as System.Double[];
 				if (arr != null)
 				{
-					System.Runtime.InteropServices.Marshal.Copy(((Double[])(Array)arr), 0, (System.IntPtr)(void *)arrP, 
-						((Double[])(Array)arr).Length);
+					System.Runtime.InteropServices.Marshal.Copy(arr, 0, (System.IntPtr)arrP, 
+						arr.Length);
 					isCopied = true;
 				}
 			}
@@ -268,8 +268,8 @@ namespace NationalInstruments.LabVIEW
 				System.Single[] arr = pArray as System.Single[];
 				if (arr != null)
 				{
-					System.Runtime.InteropServices.Marshal.Copy(((Single[])(Array)arr), 0, (System.IntPtr)(void *)arrP, 
-						((Single[])(Array)arr).Length);
+					System.Runtime.InteropServices.Marshal.Copy(arr, 0, (System.IntPtr)arrP, 
+						arr.Length);
 					isCopied = true;
 				}
 			}
@@ -278,8 +278,8 @@ namespace NationalInstruments.LabVIEW
 				System.Int16[] arr = pArray as System.Int16[];
 				if (arr != null)
 				{
-					System.Runtime.InteropServices.Marshal.Copy(((Int16[])(Array)arr), 0, (System.IntPtr)(void *)arrP, 
-						((Int16[])(Array)arr).Length);
+					System.Runtime.InteropServices.Marshal.Copy(arr, 0, (System.IntPtr)arrP, 
+						arr.Length);
 					isCopied = true;
 				}
 			}
@@ -288,8 +288,8 @@ namespace NationalInstruments.LabVIEW
 				System.Int64[] arr = pArray as System.Int64[];
 				if (arr != null)
 				{
-					System.Runtime.InteropServices.Marshal.Copy(((Int64[])(Array)arr), 0, (System.IntPtr)(void *)arrP, 
-						((Int64[])(Array)arr).Length);
+					System.Runtime.InteropServices.Marshal.Copy(arr, 0, (System.IntPtr)arrP, 
+						arr.Length);
 					isCopied = true;
 				}
 			}
@@ -298,8 +298,8 @@ namespace NationalInstruments.LabVIEW
 				System.Char[] arr = pArray as System.Char[];
 				if (arr != null)
 				{
-					System.Runtime.InteropServices.Marshal.Copy(((Char[])(Array)arr), 0, (System.IntPtr)(void *)arrP, 
-						((Char[])(Array)arr).Length);
+					System.Runtime.InteropServices.Marshal.Copy(arr, 0, (System.IntPtr)arrP, 
+						arr.Length);
                     isCopied = true;
 				}
 			}
@@ -308,8 +308,8 @@ namespace NationalInstruments.LabVIEW
 				System.Byte[] arr = pArray as System.Byte[];
 				if (arr != null)
 				{
-					System.Runtime.InteropServices.Marshal.Copy(((Byte[])(Array)arr), 0, (System.IntPtr)(void *)arrP, 
-						((Byte[])(Array)arr).Length);
+					System.Runtime.InteropServices.Marshal.Copy(arr, 0, (System.IntPtr)arrP, 
+						arr.Length);
 					isCopied = true;
 				}
 			}
