@@ -259,8 +259,6 @@ namespace NationalInstruments.LabVIEW
             String asmPath = null;
             String name, myName;
 
-            System.IO.FileLoadException e = null;
-
             asm = null;
             try
             {
@@ -292,9 +290,8 @@ namespace NationalInstruments.LabVIEW
                     }
                 }
             }
-            catch (System.IO.FileLoadException e2)
+            catch (System.IO.FileLoadException e)
             {
-                e = e2;
                 if (e.HResult == -2146233067)
                     throw;	// re-throw the exception since this has special meaning for the caller.
 
